@@ -1,0 +1,3 @@
+namespace Calsafen.B2B.Model
+{
+}
