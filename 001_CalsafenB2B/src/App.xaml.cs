@@ -7,15 +7,14 @@ using Microsoft.AppCenter.Crashes;
 using Microsoft.AppCenter.Distribute;
 
 using Calsafen.B2B.Controls;
-using Calsafen.B2B.Features.Login;
 using Calsafen.B2B.Features.Main;
-using Calsafen.B2B.Features.Splash;
 using Calsafen.B2B.Services.AlertDialog;
 using Calsafen.B2B.Services.CustomLog;
 using Calsafen.B2B.Services.Dependency;
 using Calsafen.B2B.Services.Notifications;
 
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 [assembly: XamlCompilation(XamlCompilationOptions.Compile)]
 

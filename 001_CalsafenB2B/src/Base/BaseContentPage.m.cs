@@ -10,6 +10,7 @@ using ReactiveUI.XamForms;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
 
 namespace Calsafen.B2B.Base
 {

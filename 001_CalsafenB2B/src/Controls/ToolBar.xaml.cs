@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Calsafen.B2B.Base;
 using Calsafen.B2B.Features.Main;
-using Calsafen.B2B.Resources.Models.MainModel;
 using Calsafen.B2B.Services.CustomLog;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -6,10 +6,8 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Calsafen.B2B.Base;
 using Calsafen.B2B.Controls;
-using Calsafen.B2B.Features.Scanner;
 using Calsafen.B2B.Helper;
 using Calsafen.B2B.Model;
-using Calsafen.B2B.Utils;
 using ReactiveUI;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -81,7 +79,7 @@ namespace Calsafen.B2B.Features.Main
             // await is not routed to LogService.LogError.
             disposables.Add(wvContentUserIdLoadedEventPattern
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(async x => await ViewModel.RetrieveIdClient(x.EventArgs), LogService.LogError));
+                .Subscribe(async x => await ViewModel.RegisterPushNotificationsCommand.Execute(x.EventArgs), LogService.LogError));
 
             IObservable<EventPattern<string>> wvContentColorLoginButtonLoadedEventPattern = Observable.FromEventPattern<string>(
                 h => WvContent.ColorLoginButtonLoaded += h,

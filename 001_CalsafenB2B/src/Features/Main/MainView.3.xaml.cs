@@ -1,11 +1,8 @@
 using Calsafen.B2B.Base;
 using Calsafen.B2B.Controls;
 using Calsafen.B2B.Extensions;
-using Calsafen.B2B.Features.Main.ViewModels;
-using Calsafen.B2B.Helpers;
 using Calsafen.B2B.Model;
 using Calsafen.B2B.Resources;
-using Calsafen.B2B.Tables;
 using System;
 using System.Linq;
 using System.Reactive;
@@ -272,7 +269,7 @@ namespace Calsafen.B2B.Features.Main
 
         private void ChangeColorsStyle(Color color)
         {
-            if (ViewModel.LoginMode == LoginMode.NORMAL)
+            if (ViewModel.LoginMode == LoginMode.User)
             {
                 BtnDoLogin.BackgroundColor = color;
                 EnUser.BorderColor = color;
@@ -301,8 +298,8 @@ namespace Calsafen.B2B.Features.Main
 
             switch(ViewModel.LoginMode)
             {
-                case LoginMode.ADMIN:
-                case LoginMode.AGENT:
+                case LoginMode.Admin:
+                case LoginMode.Agent:
                     // The invert transformation is only added if none is present, so loading the
                     // logo again in the same mode does not stack the inversion.
                     if (!ImgLoginLogo.Transformations.Any())

@@ -1,151 +1,31 @@
 using System;
-using System.Reactive.Linq;
 using FFImageLoading.Forms;
 using Calsafen.B2B.Base;
-using Calsafen.B2B.Behaviors;
 using Calsafen.B2B.Controls;
-using Calsafen.B2B.Controls.Components;
 using Calsafen.B2B.Features.Notifications;
-using Calsafen.B2B.Features.Notifications.Services;
-using Calsafen.B2B.Features.Remember;
 using Calsafen.B2B.Resources;
-using Calsafen.B2B.Services;
-using Calsafen.B2B.Services.WEB;
-using ReactiveUI;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace Calsafen.B2B.Features.Main
 {
     public partial class MainView : BaseContentPage<MainViewModel>
     {
-        private readonly IErpViewService _erpViewService;
-
-        public MainView(INotificationsClient notificationsClient, IErpViewService erpViewService, IRememberCredentials remember)
-        {
-            InitializeComponent();
-
-            _erpViewService = erpViewService;
-
-            NavigationPage.SetHasNavigationBar(this, false);
-
-            // NavigationReceived payloads may hold several values split by ';'; an empty payload
-            // means the web view navigated on its own and only the home flag is recomputed.
-            var bindErpViewService = Observable.FromEventPattern<string>(_erpViewService, nameof(_erpViewService.NavigationReceived))
-                .Subscribe(x =>
-                {
-                    // Any navigation request closes the side menu first so the target page is not
-                    // hidden behind it.
-                    ViewModel.MenuIsOpened = false;
-                    if (!string.IsNullOrEmpty(x.EventArgs))
-                    {
-                        var parts = x.EventArgs.Split(';');
-
-                        if (parts.Length > 1)
-                        {
-                            var partToNavigate = 0;
-                            // With two or more parts, UWP reads the second part and other
-                            // platforms the first; a part containing "SiteSeleccionado" selects
-                            // command argument "1", any other value "0".
-                            var partNavigate = Device.RuntimePlatform == Device.UWP ? parts[1] : parts[0];
-                            if (partNavigate.Contains("SiteSeleccionado"))
-                                partToNavigate = 1;
-                            ViewModel.Navigate.Execute(partToNavigate.ToString());
-                            _erpViewService.HomeLoaded = true;
-                        }
-                        else
-                        {
-                            ViewModel.Navigate.Execute(parts[0]);
-                            _erpViewService.HomeLoaded = true;
-                        }
-                    }
-                    else
-                    {
-                        // The current source minus its domain is compared exactly, so only
-                        // "Modulo1/Menu.aspx" counts as home; other pages switch the back text to
-                        // the menu-back string.
-                        var href = new SelectorViewModel().QUitarDominio(WvContent.Source.ToString());
-                        if (href.Equals("Modulo1/Menu.aspx"))
-                            _erpViewService.HomeLoaded = true;
-                        else
-                        {
-                            _erpViewService.HomeLoaded = false;
-                            ViewModel.TextBack = Strings.MenuBack;
-                        }
-                    }
-                });
-
-            // The event argument indexes ButtonsMenu directly, so it must lie within the array;
-            // index 3, for example, stores that button's anchor as UrlLabCrearOrdenRepeticion. The
-            // cast assumes ButtonsMenu is a ButtonWithIndicator array.
-            var bindShowLab = Observable.FromEventPattern<int>(_erpViewService, nameof(_erpViewService.ShowLab))
-                .Subscribe(x => 
-                {
-                    var buttonWithIndicator = ((ButtonWithIndicator[]) ViewModel.ButtonsMenu)[x.EventArgs];
-                    
-                    // Indexes outside 0 to 7 fall through to default after the lookup, leaving
-                    // every lab URL unchanged.
-                    switch (x.EventArgs)
-                    {
-                        case 0:
-                            _erpViewService.UrlLabOrdenesRecibidas = buttonWithIndicator.Anchor;
-                            break;
-                        case 1:
-                            _erpViewService.UrlLabPendientes = buttonWithIndicator.Anchor;
-                            break;
-                        case 2:
-                            _erpViewService.UrlLabCrearOrden = buttonWithIndicator.Anchor;
-                            break;
-                        case 3:
-                            _erpViewService.UrlLabCrearOrdenRepeticion = buttonWithIndicator.Anchor;
-                            break;
-                        case 4:
-                            _erpViewService.UrlLabFacturarOrden = buttonWithIndicator.Anchor;
-                            break;
-                        case 5:
-                            _erpViewService.UrlTodasOrdenes = buttonWithIndicator.Anchor;
-                            break;
-                        case 6:
-                            _erpViewService.UrlCrearFactura = buttonWithIndicator.Anchor;
-                            break;
-                        case 7:
-                            _erpViewService.UrlConsultaTitulares = buttonWithIndicator.Anchor;
-                            break;
-                        default:
-                            break;
-                    }
-                });
-
-            // Clearing the stored flag and credentials, then the checkbox and password box, keeps
-            // the form from offering credentials that were just deleted.
-            var bindErpViewServiceRestore = Observable.FromEventPattern(_erpViewService, nameof(_erpViewService.RestoreCredentials))
-                .Subscribe(x =>
-                {
-                    remember.Set(false);
-                    remember.Delete();
-
-                    ChbRememberCredentials.IsChecked = false;
-                    EnPass.Password = string.Empty;
-                });
-
-            // Subscriptions are tied to Disposables so the service events stop reaching this page
-            // once it is disposed.
-            bindErpViewService.DisposeWith(Disposables);
-            bindShowLab.DisposeWith(Disposables);
-            bindErpViewServiceRestore.DisposeWith(Disposables);
-
-            ImgLoginLogo.Success += ImgLoginLogo_Success;
-        }
-
-        /// <summary>
-        /// The login grid starts at opacity 0 and scale 0, so it appears only after the logo loads;
-        /// fade then spring-scale run one after the other, 350 ms each.
-        /// </summary>
-        private async void ImgLoginLogo_Success(object sender, CachedImageEvents.SuccessEventArgs e)
-        {
-            await GridLogin.FadeTo(1, 350).ConfigureAwait(false);
-            await GridLogin.ScaleTo(1, 350, Easing.SpringOut).ConfigureAwait(false);
-        }
+        private MainView Main;
+        private Grid MainGrid, GridContentWeb, GridToolBar, GridContentLogin, GridLogin, GridMenu, GridBlankMenu;
+        private WebViewWithLogin WvContent;
+        private BarcodeScannerAlertView BarcodeView;
+        private ActivityIndicator AiWebView, AiToolBar, AiLogin;
+        private ToolBar tbContent;
+        private Image ImgLoginBackground;
+        private Frame FrLoginBackground, FrLogin;
+        private CachedImage ImgLoginLogo;
+        private EntryBorderless EnUser, EnPass;
+        private CheckBox ChbRememberCredentials;
+        private Label LblRememberPassword, LbError;
+        private ButtonWithIndicator BtnDoLogin, BtnGoRegister, BtnGoNoCliente, BtnGoToGeneratePassword, BtnGoToAdmin, BtnGoToAgent;
+        private TapGestureRecognizer TapCloseMenu;
+        private MenuView MenuView;
+        private NotificationsAlertView NotificationView;
 
         private void InitializeComponent()
         {
@@ -310,23 +190,23 @@ namespace Calsafen.B2B.Features.Main
                 ImgLoginLogo.DownsampleHeight = 1000;
             GridLogin.Children.Add(ImgLoginLogo);
 
-            EnUser = new EntryWithBorder
+            EnUser = new EntryBorderless
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.Center
             };
             Grid.SetRow(EnUser, 1);
-            EnUser.SetValue(EntryWithBorder.PlaceholderProperty, Strings.LoginUser);
+            EnUser.SetValue(EntryBorderless.PlaceholderProperty, Strings.LoginUser);
             GridLogin.Children.Add(EnUser);
 
-            EnPass = new EntryWithBorder
+            EnPass = new EntryBorderless
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.Center
             };
             Grid.SetRow(EnPass, 2);
-            EnPass.SetValue(EntryWithBorder.IsPasswordProperty, true);
-            EnPass.SetValue(EntryWithBorder.PlaceholderProperty, Strings.LoginPassword);
+            EnPass.SetValue(EntryBorderless.IsPasswordProperty, true);
+            EnPass.SetValue(EntryBorderless.PlaceholderProperty, Strings.LoginPassword);
             GridLogin.Children.Add(EnPass);
 
             var rememberLayout = new StackLayout

@@ -14,15 +14,6 @@ using Xamarin.Essentials;
 namespace Calsafen.B2B.Features.Main
 {
     /// <summary>
-    /// Chooses the portal and the push notification tag used at sign-in.
-    /// </summary>
-    public enum LoginMode
-    {
-        User,
-        Agent,
-        Admin
-    }
-    /// <summary>
     /// Holds the login state and optionally stored credentials shared with MainView.
     /// </summary>
     public class MainViewModel : BaseViewModel

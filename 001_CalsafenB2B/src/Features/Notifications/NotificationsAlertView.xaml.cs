@@ -15,6 +15,7 @@ namespace Calsafen.B2B.Features.Notifications
     using Xamarin.Forms;
     using Xamarin.Forms.PlatformConfiguration.WindowsSpecific;
     using Xamarin.Forms.Xaml;
+    using WebView = Xamarin.Forms.WebView;
 
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class NotificationsAlertView : Frame

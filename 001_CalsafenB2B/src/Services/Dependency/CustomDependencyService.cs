@@ -1,6 +1,7 @@
 using Calsafen.B2B.Services.AlertDialog;
 using Calsafen.B2B.Services.CustomLog;
 using Calsafen.B2B.Services.Navigation;
+using Calsafen.B2B.Services.Track;
 
 using Xamarin.Forms;
 
@@ -32,6 +33,7 @@ namespace Calsafen.B2B.Services.Dependency
         /// </summary>
         public void RegisterDependencies()
         {
+            DependencyService.Register<ITrackService, TrackService>();
             DependencyService.Register<ILogService, LogService>();
             DependencyService.Register<IAlertDialogService, AlertDialogService>();
             DependencyService.Register<INavigationService, NavigationService>();
