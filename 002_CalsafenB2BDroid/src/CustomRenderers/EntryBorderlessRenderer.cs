@@ -7,6 +7,8 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(EntryBorderless), typeof(Calsafen.B2B.Droid.CustomRenderers.EntryBorderlessRenderer))]
+
 namespace Calsafen.B2B.Droid.CustomRenderers
 {
     public class EntryBorderlessRenderer : EntryRenderer

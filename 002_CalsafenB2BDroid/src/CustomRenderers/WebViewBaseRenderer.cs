@@ -7,6 +7,8 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(WebViewBase), typeof(Calsafen.B2B.Droid.CustomRenderers.WebViewBaseRenderer))]
+
 namespace Calsafen.B2B.Droid.CustomRenderers
 {
     public class WebViewBaseRenderer : WebViewRenderer, IUrlManager
@@ -180,16 +182,16 @@ namespace Calsafen.B2B.Droid.CustomRenderers
 
             switch (action)
             {
-                case OrderActions.CONFIRM:
+                case OrderActions.Pdf:
                     Device.OpenUri(new System.Uri(pdfUrl));
                     break;
-                case OrderActions.PDF:
+                case OrderActions.Images:
                     script = "javascript: document.getElementById('ImagesPDF').click();";
                     break;
-                case OrderActions.MAIL:
+                case OrderActions.Mail:
                     script = "javascript: Base.OpenUri(document.getElementById('EmailPDF').attributes['href'].value)";
                     break;
-                case OrderActions.CSV:
+                case OrderActions.Csv:
                     script = "javascript: document.getElementById('DescargarCSV').click();";
                     break;
                 default:

@@ -6,6 +6,8 @@ using Calsafen.B2B.Helper;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(WebViewWithLogin), typeof(Calsafen.B2B.Droid.CustomRenderers.WebViewWithLoginRenderer))]
+
 namespace Calsafen.B2B.Droid.CustomRenderers
 {
     public class WebViewWithLoginRenderer : WebViewBaseRenderer
