@@ -124,7 +124,7 @@ namespace Xamarin.Forms.Platform.Android
 
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => http.GetStreamAsync(uri, cancellationToken);
 
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+        public IIsolatedStorageFile GetUserStoreForApplication() => new FolderStorage();
 
         public void OpenUriAction(Uri uri) => global::Android.App.Device.Event("open " + uri);
 
@@ -145,6 +145,28 @@ namespace Xamarin.Forms.Platform.Android
                 if (!callback()) timer.Dispose();
             }), null, interval, interval);
         }
+    }
+
+    /// <summary>The app's private storage: a folder in the phone's storage.</summary>
+    class FolderStorage : IIsolatedStorageFile
+    {
+        static string Root => Path.Combine(System.Environment.GetEnvironmentVariable("PHONE_STORAGE") ?? Path.GetTempPath(), "files");
+
+        static string Full(string path) => Path.Combine(Root, path);
+
+        public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) =>
+            Task.FromResult<Stream>(new FileStream(Full(path), mode, access));
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) =>
+            Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
     }
 
     public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element
@@ -213,11 +235,16 @@ namespace Xamarin.Forms.Platform.Android
             if (e.NewElement != null) e.NewElement.FocusChangeRequested += OnFocusChangeRequested;
         }
 
+        static VisualElement focused;
+
         void OnFocusChangeRequested(object sender, VisualElement.FocusRequestArgs e)
         {
             if (Control == null) return;
             if (e.Focus)
             {
+                // One view has the focus at a time.
+                if (focused != null && focused != Element) focused.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+                focused = Element;
                 e.Result = Control.RequestFocus();
             }
             else
@@ -518,6 +545,9 @@ namespace Xamarin.Forms.Platform.Android
 
         public static IReadOnlyList<Page> ModalStack => modals.ModalStack;
 
+        /// <summary>True while an animation runs.</summary>
+        public static bool Animating => LooperTicker.Running;
+
         /// <summary>The page on top: the newest modal page, else the main page.</summary>
         public static Page CurrentPage => modals.ModalStack.LastOrDefault() ?? Application?.MainPage;
 
@@ -575,6 +605,8 @@ namespace Xamarin.Forms.Platform.Android
             foreach (var page in new[] { Application.MainPage }.Concat(modals.ModalStack).Where(p => p != null))
             {
                 if (page.Bounds.Width <= 0) page.Layout(new Rectangle(0, 0, ScreenWidth, ScreenHeight));
+                if (page is NavigationPage navigation && navigation.CurrentPage?.Bounds.Width <= 0)
+                    navigation.CurrentPage.Layout(new Rectangle(0, 0, ScreenWidth, ScreenHeight));
                 Walk(page, alive);
             }
 
