@@ -109,6 +109,33 @@ namespace Android.App
         public static Action<Intent> StartActivity { get; set; }
 
         public static void Event(string text) => Console.WriteLine(text);
+
+        /// <summary>
+        /// The phone's network: host names resolve by the same rules that Chromium is given
+        /// (PHONE_HOST_RESOLVER_RULES, "MAP host:port ip:port"); the shop's own certificate is accepted.
+        /// </summary>
+        public static HttpMessageHandler CreateHttpHandler() => new SocketsHttpHandler
+        {
+            SslOptions = { RemoteCertificateValidationCallback = (s, c, ch, e) => true },
+            ConnectCallback = async (context, token) =>
+            {
+                var host = context.DnsEndPoint.Host;
+                var port = context.DnsEndPoint.Port;
+                var rules = System.Environment.GetEnvironmentVariable("PHONE_HOST_RESOLVER_RULES") ?? string.Empty;
+                foreach (var rule in rules.Split(',').Select(r => r.Trim().Split(' ')).Where(r => r.Length == 3 && r[0] == "MAP"))
+                {
+                    if (rule[1] == host + ":" + port || rule[1] == host)
+                    {
+                        var target = rule[2].Split(':');
+                        host = target[0];
+                        if (target.Length > 1) port = int.Parse(target[1]);
+                    }
+                }
+                var socket = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+                await socket.ConnectAsync(host, port, token);
+                return new System.Net.Sockets.NetworkStream(socket, true);
+            }
+        };
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -317,10 +344,7 @@ namespace Android.App
     /// <summary>Downloads files over HTTP into the phone's Download folder.</summary>
     public class DownloadManager : Java.Lang.Object
     {
-        static readonly HttpClient client = new HttpClient(new HttpClientHandler
-        {
-            ServerCertificateCustomValidationCallback = (m, c, ch, e) => true
-        });
+        static readonly HttpClient client = new HttpClient(Device.CreateHttpHandler());
 
         public static string Folder =>
             Path.Combine(System.Environment.GetEnvironmentVariable("PHONE_STORAGE") ?? Path.GetTempPath(), "Download");

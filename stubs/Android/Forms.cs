@@ -82,7 +82,7 @@ namespace Xamarin.Forms.Platform.Android
 
     public class AndroidPlatformServices : IPlatformServices
     {
-        static readonly HttpClient http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true });
+        static readonly HttpClient http = new HttpClient(global::Android.App.Device.CreateHttpHandler());
 
         public bool IsInvokeRequired => !Looper.MainLooper.IsCurrentThread;
 
@@ -619,11 +619,16 @@ namespace Xamarin.Forms.Platform.Android
             foreach (var renderer in gone) renderer.Dispose();
         }
 
+        static readonly PropertyInfo isPlatformEnabled =
+            typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+
         static void Walk(Element element, HashSet<VisualElement> alive)
         {
             if (element is VisualElement visual)
             {
                 alive.Add(visual);
+                // Every element on screen is backed by the platform, as the real one does with a renderer each.
+                if (!(bool)isPlatformEnabled.GetValue(visual)) isPlatformEnabled.SetValue(visual, true);
                 bool known;
                 lock (renderers) known = renderers.ContainsKey(visual);
                 if (!known)

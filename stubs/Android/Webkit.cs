@@ -116,7 +116,7 @@ namespace Android.Webkit
         {
             var marker = "filename=";
             var at = contentDisposition?.IndexOf(marker, StringComparison.OrdinalIgnoreCase) ?? -1;
-            if (at >= 0) return contentDisposition.Substring(at + marker.Length).Trim('"', ' ', ';');
+            if (at >= 0) return contentDisposition.Substring(at + marker.Length).Split(';')[0].Trim('"', ' ');
             var name = new Uri(url).Segments.LastOrDefault()?.Trim('/');
             return string.IsNullOrEmpty(name) ? "downloadfile.bin" : name;
         }
@@ -380,13 +380,46 @@ namespace Android.Webkit
             await page.SetUserAgentAsync(Settings.UserAgentString);
             await session.SendAsync("Page.setDownloadBehavior", new Dictionary<string, object> { ["behavior"] = "deny" });
             await page.ExposeFunctionAsync<string, string, string, string>("__androidBridge", CallInterface);
+            await page.ExposeFunctionAsync<string, bool, string>("__androidNavigate", OpenLink);
+            await page.EvaluateExpressionOnNewDocumentAsync(LinkScript);
             await page.SetRequestInterceptionAsync(true);
             if (Offline) await page.SetOfflineModeAsync(true);
             page.Request += OnRequest;
             page.RequestFailed += OnRequestFailed;
             page.Response += OnResponse;
             page.Load += OnLoad;
-            page.Popup += OnPopup;
+            if (System.Environment.GetEnvironmentVariable("PHONE_DEBUG") != null)
+            {
+                page.Console += (s, e) => Console.WriteLine("console " + e.Message.Text);
+                page.PageError += (s, e) => Console.WriteLine("page error " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Links that Chromium would hand to the system (mailto: and other schemes) and new windows
+        /// come to the web view as on Android.
+        /// </summary>
+        const string LinkScript = @"
+            document.addEventListener('click', function (e) {
+                var a = e.target.closest && e.target.closest('a[href]');
+                if (!a) return;
+                var newWindow = a.target === '_blank';
+                if (newWindow || !/^(https?|javascript):/i.test(a.href)) { e.preventDefault(); __androidNavigate(a.href, newWindow); }
+            }, true);
+            window.open = function (url) { __androidNavigate(new URL(url, location.href).href, true); return null; };";
+
+        string OpenLink(string url, bool newWindow)
+        {
+            _ = Track(() => newWindow ? OpenWindowAsync(url) : OpenOtherSchemeAsync(url));
+            return null;
+        }
+
+        async Task OpenOtherSchemeAsync(string url)
+        {
+            if (!await OnMain(() => client.ShouldOverrideUrlLoading(this, new WebResourceRequest(url))))
+            {
+                LoadUrl(url);
+            }
         }
 
         string CallInterface(string name, string method, string argumentsJson)
@@ -422,7 +455,7 @@ namespace Android.Webkit
                         await OnMain(() => client.ShouldOverrideUrlLoading(this, new WebResourceRequest(request.Url))))
                     {
                         lock (ignoredFailures) ignoredFailures.Add(request.Url);
-                        await request.AbortAsync();
+                        await request.AbortAsync(RequestAbortErrorCode.Aborted);
                         return;
                     }
 
@@ -437,7 +470,7 @@ namespace Android.Webkit
                     if (stopped)
                     {
                         lock (ignoredFailures) ignoredFailures.Add(request.Url);
-                        await request.AbortAsync();
+                        await request.AbortAsync(RequestAbortErrorCode.Aborted);
                         return;
                     }
                 }
@@ -462,9 +495,12 @@ namespace Android.Webkit
             lock (ignoredFailures) ignoredFailures.Add(response.Url);
             response.Headers.TryGetValue("content-type", out var mime);
             response.Headers.TryGetValue("content-length", out var length);
+            // A download leaves the page as it was.
+            Url = page.Url;
             _ = OnMain(() =>
             {
                 downloadListener?.OnDownloadStart(response.Url, Settings.UserAgentString, disposition, mime, long.TryParse(length, out var l) ? l : 0);
+                chromeClient.OnProgressChanged(this, 100);
                 return 0;
             });
         }
@@ -517,43 +553,28 @@ namespace Android.Webkit
             }
         }
 
-        async void OnPopup(object sender, PopupEventArgs e)
+        async Task OpenWindowAsync(string url)
         {
-            Interlocked.Increment(ref busy);
-            try
+            await OnMain(() =>
             {
-                var popup = e.PopupPage;
-                for (var i = 0; i < 30 && (popup.Url == "about:blank" || string.IsNullOrEmpty(popup.Url)); i++) await Task.Delay(100);
-                var url = popup.Url;
-                await popup.CloseAsync();
-                await OnMain(() =>
+                if (!Settings.SupportMultipleWindows)
                 {
-                    if (!Settings.SupportMultipleWindows)
-                    {
-                        LoadUrl(url);
-                        return 0;
-                    }
-                    // The new window gets its own web view, whose client decides where the URL goes.
-                    var message = new Message { Obj = new WebViewTransport() };
-                    message.Target = m =>
-                    {
-                        var target = (m.Obj as WebViewTransport)?.WebView;
-                        if (target != null && !target.client.ShouldOverrideUrlLoading(target, new WebResourceRequest(url)))
-                        {
-                            target.LoadUrl(url);
-                        }
-                    };
-                    chromeClient.OnCreateWindow(this, false, true, message);
+                    LoadUrl(url);
                     return 0;
-                });
-            }
-            catch (Exception)
-            {
-            }
-            finally
-            {
-                Interlocked.Decrement(ref busy);
-            }
+                }
+                // The new window gets its own web view, whose client decides where the URL goes.
+                var message = new Message { Obj = new WebViewTransport() };
+                message.Target = m =>
+                {
+                    var target = (m.Obj as WebViewTransport)?.WebView;
+                    if (target != null && !target.client.ShouldOverrideUrlLoading(target, new WebResourceRequest(url)))
+                    {
+                        target.LoadUrl(url);
+                    }
+                };
+                chromeClient.OnCreateWindow(this, false, true, message);
+                return 0;
+            });
         }
 
         async Task UpdateHistoryAsync()

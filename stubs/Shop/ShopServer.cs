@@ -61,7 +61,10 @@ namespace Shop
         public int Port { get; private set; }
 
         /// <summary>Chromium's rule that sends the shop's host name to this server.</summary>
-        public string HostResolverRules => $"MAP {Host}:443 127.0.0.1:{Port}";
+        public string HostResolverRules => $"MAP {Host}:443 127.0.0.1:{Port}, MAP {PaymentHost}:443 127.0.0.1:{Port}";
+
+        /// <summary>The payment gateway's host, which this server also answers (its /pago page).</summary>
+        public const string PaymentHost = "sis.redsys.es";
 
         public static async Task<ShopServer> StartAsync(int port = 0)
         {
@@ -132,6 +135,7 @@ namespace Shop
             app.MapGet("/Archivo/Ver/{name}", (string name) => Results.File(Encoding.UTF8.GetBytes("%PDF-1.4 " + name), "application/pdf"));
             app.MapGet("/docs/{name}", (string name) => Results.File(Encoding.UTF8.GetBytes("%PDF-1.4 " + name), "application/pdf"));
 
+            app.MapGet("/pago", () => Html(SimplePage("Pasarela de pago", "<p>Pago con tarjeta</p>")));
             app.MapGet("/RegistroCliente/", () => Html(SimplePage("Registro de cliente", "<form><input id='nif' placeholder='NIF'><button>Enviar solicitud</button></form>")));
             app.MapGet("/Generar/", () => Html(SimplePage("Generar contraseña", "<form><input id='email' placeholder='Email'><button>Generar</button></form>")));
             app.MapGet("/Usuario/NoCliente/{token}", (string token) =>
