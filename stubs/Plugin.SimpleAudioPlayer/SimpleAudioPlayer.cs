@@ -1,6 +1,7 @@
 // Stand-in for Plugin.SimpleAudioPlayer: the phone has no speaker, so playing a sound prints the
-// device event "sound FILE" and ends the playback at once.
+// device event "sound FILE"; the playback ends a moment later.
 using System;
+using System.Threading.Tasks;
 
 namespace Plugin.SimpleAudioPlayer
 {
@@ -31,7 +32,7 @@ namespace Plugin.SimpleAudioPlayer
             {
                 if (file == null) return;
                 Console.WriteLine("sound " + file);
-                PlaybackEnded?.Invoke(this, EventArgs.Empty);
+                Task.Delay(300).ContinueWith(_ => PlaybackEnded?.Invoke(this, EventArgs.Empty));
             }
 
             public void Dispose() => file = null;

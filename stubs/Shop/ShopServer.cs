@@ -122,7 +122,7 @@ namespace Shop
             app.MapGet("/Admin/", (HttpContext c) =>
                 Session(c) is Account a && a.Panel == "admin" ? Html(PanelPage(a, "Panel de administración")) : Results.Redirect("/"));
             app.MapGet("/Agente/", (HttpContext c) =>
-                Session(c) is Account a && a.Panel == "agent" ? Html(PanelPage(a, "Panel de agente")) : Results.Redirect("/"));
+                Session(c) is Account a && a.Panel == "agent" ? Html(PanelPage(a, "Panel de agente", AgentMenu)) : Results.Redirect("/"));
 
             app.MapGet("/PedidosRealizados/Listar", (HttpContext c) =>
                 Session(c) is Account a ? Html(OrdersPage(a)) : Results.Redirect("/"));
@@ -198,8 +198,15 @@ namespace Shop
         static string SimplePage(string title, string body) =>
             $"<!DOCTYPE html><html><head><meta charset='utf-8'><title>{title}</title></head><body><h1>{title}</h1>{body}<a href='/'>Volver</a></body></html>";
 
-        static string PanelPage(Account account, string title) => $$"""
-            <!DOCTYPE html><html><head><meta charset="utf-8"><title>{{title}}</title>{{Style}}</head><body>
+        /// <summary>The agent's side menu; its "Clientes" entry has no icon.</summary>
+        const string AgentMenu = """
+            <div id="sidebar1">
+              <a class="Optionsbtn" id="OptionClientes" href="/Agente/"><span class="data">Clientes</span><span class="buttonImage" style="background-image: none"></span></a>
+            </div>
+            """;
+
+        static string PanelPage(Account account, string title, string menu = "") => $$"""
+            <!DOCTYPE html><html><head><meta charset="utf-8"><title>{{title}}</title>{{Style}}</head><body>{{menu}}
             <h1>{{title}}</h1><p>{{account.Name}}</p><span id="IDCliente">{{account.CustomerId}}</span>
             <a id="OptionExit" href="/Usuario/LogOut/">Salir</a>
             </body></html>
