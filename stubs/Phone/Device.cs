@@ -340,7 +340,7 @@ namespace Phone
             var shown = page is NavigationPage n ? n.CurrentPage : page;
             var text = new StringBuilder($"[{shown.GetType().Name}]" + (Platform.ModalStack.Count > 0 ? $" over {Platform.Application.MainPage.GetType().Name}" : string.Empty));
             var names = Names(shown);
-            foreach (var element in Descendants(shown).OfType<VisualElement>().Where(IsShown))
+            foreach (var element in OnScreen(shown))
             {
                 names.TryGetValue(element, out var name);
                 var line = Line(element, name);
@@ -351,6 +351,18 @@ namespace Phone
                 text.Append($"\n  dialog \"{dialog.Title}\"{(string.IsNullOrEmpty(dialog.Message) ? "" : $": {dialog.Message}")} [{string.Join(" | ", dialog.Buttons)}]");
             }
             return text.ToString();
+        }
+
+        /// <summary>The views on screen; a compound button counts as one.</summary>
+        static IEnumerable<VisualElement> OnScreen(Element parent)
+        {
+            foreach (var child in ((IElementController)parent).LogicalChildren.ToList())
+            {
+                if (child is VisualElement visual && !IsShown(visual)) continue;
+                if (child is VisualElement v) yield return v;
+                if (child.GetType().Name == "ButtonWithIndicator") continue;
+                foreach (var descendant in OnScreen(child)) yield return descendant;
+            }
         }
 
         static string Line(VisualElement element, string name)
@@ -383,7 +395,7 @@ namespace Phone
                 case View v when name != null && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                     return $"{name}: tappable";
                 case Frame f when name != null && (f.TranslationY != 0):
-                    return $"{name}: moved {f.TranslationY:0.#}";
+                    return $"{name}: moved {f.TranslationY.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}";
                 default:
                     return null;
             }

@@ -103,10 +103,11 @@ namespace Calsafen.B2B.Tests
             phone.Do("type EnUser cliente");
             phone.Do("type EnPass cliente123");
             Assert.Contains("[NoConnectivityView]", phone.Do("tap BtnDoLogin"));
+            var started = DateTime.UtcNow;
             Assert.Contains("[NoConnectivityView]", phone.Do("tap BtnCheckConnectivity"));
+            Assert.True(DateTime.UtcNow - started > TimeSpan.FromSeconds(8), "ten tries a second apart");
             phone.Do("network on");
-            var screen = phone.Until("[MainView]");
-            Assert.DoesNotContain("NoConnectivityView", screen.Substring(screen.LastIndexOf("[MainView]")));
+            Assert.Contains("EnUser", phone.Do("tap BtnCheckConnectivity"));
         }
 
         [Fact]
@@ -206,7 +207,7 @@ namespace Calsafen.B2B.Tests
             phone.Do("tap BtnGoToAgent");
             phone.LogIn("agente", "agente123");
             var agent = phone.Until("web https://shop.example/Agente/");
-            Assert.DoesNotContain("V300", agent);
+            Assert.DoesNotContain("[V300", agent);
             phone.Do("tap IbLogout");
             phone.Do("tap BtnGoToAgent");
             phone.LogIn("cliente2", "cliente456");

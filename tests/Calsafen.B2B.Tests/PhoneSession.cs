@@ -13,6 +13,7 @@ namespace Calsafen.B2B.Tests
         readonly List<string> lines = new List<string>();
         readonly SemaphoreSlim screens = new SemaphoreSlim(0);
         int read;
+        int untilMark;
 
         public PhoneSession()
         {
@@ -55,16 +56,35 @@ namespace Calsafen.B2B.Tests
             return Next();
         }
 
-        /// <summary>Looks at the screen again until it shows the text.</summary>
+        /// <summary>
+        /// Looks at the screen again until the text shows; returns what was printed since the
+        /// last such wait.
+        /// </summary>
         public string Until(string text, int seconds = 20)
         {
-            var output = string.Empty;
             for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end;)
             {
-                output += Do("screen");
-                if (output.Contains(text)) return output;
+                string output;
+                lock (lines) output = string.Join("\n", lines.Skip(untilMark));
+                if (output.Contains(text))
+                {
+                    lock (lines) untilMark = lines.Count;
+                    return output;
+                }
+                Do("screen");
             }
             throw new Xunit.Sdk.XunitException($"the phone never showed \"{text}\":\n{All}");
+        }
+
+        /// <summary>Looks at the screen again until the screen itself shows the text.</summary>
+        public string UntilScreen(string text, int seconds = 20)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end;)
+            {
+                var screen = Do("screen");
+                if (screen.Contains(text)) return screen;
+            }
+            throw new Xunit.Sdk.XunitException($"the screen never showed \"{text}\":\n{All}");
         }
 
         public string LogIn(string user, string password)
