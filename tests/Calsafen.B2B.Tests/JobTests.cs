@@ -39,7 +39,7 @@ namespace Calsafen.B2B.Tests
             Assert.Contains("LbError: \"Usuario o contraseña incorrectos\"", phone.Do("tap BtnDoLogin") + phone.Until("LbError"));
             phone.Do("type EnPass cliente123");
             phone.Do("enter EnPass");
-            var screen = phone.Until("IbMenu: tappable");
+            var screen = phone.UntilScreen("IbMenu: tappable");
             Assert.Contains(Portal, screen);
             Assert.DoesNotContain("EnUser", screen);
         }
@@ -264,8 +264,9 @@ namespace Calsafen.B2B.Tests
             Assert.Contains("open https://shop.example/docs/tarifa.pdf", phone.Do("web #lnkTarifa"));
             Assert.Contains("open mailto:pedidos@shop.example", phone.Do("web #lnkMail"));
             Assert.Contains("open https://www.example.org/ayuda", phone.Do("web #lnkVentanaExterna"));
-            var inside = phone.Do("web #lnkVentanaInterna") + phone.Until("Carrito\n");
+            var inside = phone.Do("web #lnkVentanaInterna");
             Assert.DoesNotContain("open ", inside);
+            phone.UntilScreen("Carrito\n");
             Assert.Contains("web https://sis.redsys.es/pago", phone.Do("web #lnkPagoRedsys") + phone.Until("redsys"));
             Assert.Contains(Portal, phone.Do("screen") + phone.Do("back") + phone.Do("back") + phone.Until(Portal));
         }
