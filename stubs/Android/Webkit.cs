@@ -190,9 +190,27 @@ namespace Android.Webkit
 
         public static async Task CloseAllAsync()
         {
-            lock (all) all.Clear();
-            if (browser != null) await browser.CloseAsync();
-            browser = null;
+            WebView[] views;
+            lock (all)
+            {
+                views = all.ToArray();
+                all.Clear();
+            }
+            foreach (var view in views.Where(v => v.ready != null))
+            {
+                try { await view.ready; }
+                catch (Exception) { }
+            }
+            await launchGate.WaitAsync();
+            try
+            {
+                if (browser != null) await browser.CloseAsync();
+                browser = null;
+            }
+            finally
+            {
+                launchGate.Release();
+            }
         }
 
         internal static string Cookies(string url)
@@ -388,11 +406,6 @@ namespace Android.Webkit
             page.RequestFailed += OnRequestFailed;
             page.Response += OnResponse;
             page.Load += OnLoad;
-            if (System.Environment.GetEnvironmentVariable("PHONE_DEBUG") != null)
-            {
-                page.Console += (s, e) => Console.WriteLine("console " + e.Message.Text);
-                page.PageError += (s, e) => Console.WriteLine("page error " + e.Message);
-            }
         }
 
         /// <summary>
