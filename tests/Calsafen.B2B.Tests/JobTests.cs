@@ -215,18 +215,24 @@ namespace Calsafen.B2B.Tests
             Assert.True(other.IndexOf("hub unregister") < other.IndexOf("[C1002, USER]") && other.Contains("hub unregister"));
         }
 
+        static string Push(string title, string url) =>
+            "push {\"message\":\"{\\\"Title\\\":\\\"" + title + "\\\",\\\"Text\\\":\\\"Texto\\\",\\\"Tag\\\":\\\"t\\\",\\\"Url\\\":\\\"" + url + "\\\"}\"}";
+
         [Fact]
         public void PushMessages_AreNotifiedAndShownInTheCardThatOpensTheirUrl()
         {
-            using var phone = LoggedIn();
-            Assert.Contains("notify Pedido enviado (1): Tu pedido sale hoy", phone.Do("push {\"message\":\"{\\\"Title\\\":\\\"Pedido enviado\\\",\\\"Text\\\":\\\"Tu pedido sale hoy\\\",\\\"Tag\\\":\\\"t1\\\",\\\"Url\\\":\\\"/PedidosRealizados/Listar\\\"}\"}"));
-            Assert.Contains("notify Oferta (2): Brocas", phone.Do("push {\"message\":\"{\\\"Title\\\":\\\"Oferta\\\",\\\"Text\\\":\\\"Brocas\\\",\\\"Tag\\\":\\\"t2\\\"}\"}"));
-            var card = phone.Do("notification");
-            Assert.Contains("LblCount: \"Notifications: 1 / 2\"", card);
+            using var phone = new PhoneSession();
+            phone.Until("BtnGoToAgent");
+            Assert.Contains("notify Pedido enviado (1): Texto", phone.Do(Push("Pedido enviado", "/PedidosRealizados/Listar")));
+            Assert.Contains("notify Oferta (2): Texto", phone.Do(Push("Oferta", "")));
+            phone.LogIn("cliente", "cliente123");
+            Assert.Contains("LblCount: \"Notifications: 1 / 2\"", phone.UntilScreen("LblCount"));
             Assert.Contains("LblCount: \"Notifications: 2 / 2\"", phone.Do("tap BtnImgRight"));
             Assert.Contains("LblCount: \"Notifications: 1 / 2\"", phone.Do("tap BtnImgLeft"));
             Assert.Contains("web https://shop.example/PedidosRealizados/Listar", phone.Do("tap BtnAccept") + phone.Until("Listar"));
-            Assert.DoesNotContain("LblCount", phone.Do("restart") + phone.LogIn("cliente", "cliente123") + phone.Until("IbMenu"));
+            Assert.DoesNotContain("LblCount", phone.Do("screen"));
+            phone.Do(Push("Factura", "https://shop.example/Portal/"));
+            Assert.Contains("LblCount: \"Notifications: 1 / 1\"", phone.Do("notification"));
         }
 
         [Fact]
