@@ -39,9 +39,7 @@ namespace Android.Content
     [Flags]
     public enum ActivityFlags
     {
-        NewTask = 0x10000000,
-        SingleTop = 0x20000000,
-        ClearTop = 0x04000000
+        SingleTop = 0x20000000
     }
 
     public class Intent : Java.Lang.Object
@@ -69,8 +67,6 @@ namespace Android.Content
         }
 
         public bool HasExtra(string name) => extras.ContainsKey(name);
-
-        public string GetStringExtra(string name) => extras.TryGetValue(name, out var value) ? value : null;
     }
 }
 
@@ -218,9 +214,7 @@ namespace Android.App
     [Flags]
     public enum PendingIntentFlags
     {
-        OneShot = 0x40000000,
-        UpdateCurrent = 0x08000000,
-        Immutable = 0x04000000
+        OneShot = 0x40000000
     }
 
     public class PendingIntent : Java.Lang.Object
@@ -374,7 +368,6 @@ namespace Android.App
             public Request AddRequestHeader(string header, string value) { if (value != null) Headers[header] = value; return this; }
             public Request SetDestinationInExternalPublicDir(string dirType, string subPath) { FileName = subPath; return this; }
             public Request SetNotificationVisibility(DownloadVisibility visibility) => this;
-            public Request SetTitle(string title) => this;
         }
     }
 

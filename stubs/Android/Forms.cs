@@ -80,7 +80,7 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    public class AndroidPlatformServices : IPlatformServices
+    class AndroidPlatformServices : IPlatformServices
     {
         static readonly HttpClient http = new HttpClient(global::Android.App.Device.CreateHttpHandler());
 

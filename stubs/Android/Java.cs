@@ -42,6 +42,7 @@ namespace Java.Interop
 
 namespace Android.Runtime
 {
+    /// <summary>Names a class's Java type; here it keeps the namespace that ActivityProvider imports.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class RegisterAttribute : Attribute
     {

@@ -155,14 +155,9 @@ namespace WindowsAzure.Messaging
 {
     public class Registration : Java.Lang.Object
     {
-        public Registration(string registrationId, string[] tags)
-        {
-            RegistrationId = registrationId;
-            Tags = tags;
-        }
+        public Registration(string registrationId) => RegistrationId = registrationId;
 
         public string RegistrationId { get; }
-        public string[] Tags { get; }
     }
 
     /// <summary>The notification hub: registrations kept by device token, in this process.</summary>
@@ -180,7 +175,7 @@ namespace WindowsAzure.Messaging
         public Registration Register(string pnsHandle, params string[] tags)
         {
             if (string.IsNullOrEmpty(pnsHandle)) throw new ArgumentException("The PNS handle is empty", nameof(pnsHandle));
-            var registration = new Registration(Guid.NewGuid().ToString("N"), tags);
+            var registration = new Registration(Guid.NewGuid().ToString("N"));
             lock (registrations) registrations[pnsHandle] = registration;
             Device.Event($"hub register {Path} {pnsHandle} [{string.Join(", ", tags)}]");
             return registration;

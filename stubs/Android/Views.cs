@@ -9,8 +9,6 @@ namespace Android.Graphics
     public class Rect
     {
         public int Left, Top, Right, Bottom;
-        public int Height() => Bottom - Top;
-        public int Width() => Right - Left;
     }
 
     public class Bitmap : Java.Lang.Object
@@ -60,7 +58,6 @@ namespace Android.Views
         public int Height => Android.App.Device.HeightPixels;
         public int Width => Android.App.Device.WidthPixels;
         public Java.Lang.Object WindowToken { get; } = new Java.Lang.Object();
-        public bool HasFocus { get; private set; }
 
         public event EventHandler<KeyEventArgs> KeyPress;
 
@@ -85,20 +82,10 @@ namespace Android.Views
         {
         }
 
-        public virtual bool RequestFocus()
-        {
-            HasFocus = true;
-            return true;
-        }
+        public virtual bool RequestFocus() => true;
 
-        public void ClearFocus() => HasFocus = false;
-
-        /// <summary>A key of the soft keyboard reaches the focused view.</summary>
-        public bool DispatchKey(KeyEvent e)
+        public void ClearFocus()
         {
-            var args = new KeyEventArgs(e);
-            KeyPress?.Invoke(this, args);
-            return args.Handled;
         }
 
         internal static void LayoutChanged()
@@ -136,8 +123,6 @@ namespace Android.Views.InputMethods
 
         public int KeyboardHeight { get; private set; }
 
-        public bool IsAcceptingText => KeyboardHeight > 0;
-
         public bool ShowSoftInput(View view, int flags)
         {
             if (KeyboardHeight == 0)
@@ -171,7 +156,6 @@ namespace Android.Widget
         {
         }
 
-        public string Text { get; set; }
         public ImeAction ImeOptions { get; set; }
 
         public event EventHandler<EditorActionEventArgs> EditorAction;

@@ -2,7 +2,6 @@
 // stand-in and turns each line of standard input into a touch (DESIGN.md's phone commands). After
 // each command it waits, bounded, until the app and the page are quiet, then prints the screen and
 // a line "$". Device events print as they happen.
-using System.Collections;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -325,7 +324,8 @@ namespace Phone
             var (text, webView, shown) = OnMain(() => (Describe(), CurrentWebView(), CurrentWebViewShown()));
             if (webView != null)
             {
-                var described = webView.DescribeAsync().Wait(5000) ? webView.DescribeAsync().Result : "(page not answering)";
+                var describing = webView.DescribeAsync();
+                var described = describing.Wait(5000) ? describing.Result : "(page not answering)";
                 var lines = described.Split('\n', 2);
                 var body = string.Join(" | ", (lines.ElementAtOrDefault(1) ?? string.Empty).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
                 text += $"\n  web{(shown ? "" : " (behind)")} {lines[0]}\n    {(body.Length > 600 ? body.Substring(0, 600) + "..." : body)}";
