@@ -31,10 +31,13 @@ namespace Calsafen.B2B.Tests
             Assert.True(Shown().Choose("CSV"));
             Assert.Equal("CSV", await sheet);
 
-            await dialogs.ShowDialogAsync("Aviso", "Hecho");
+            var alert = dialogs.ShowDialogAsync("Aviso", "Hecho");
             shown = Shown();
             Assert.Equal(new[] { "Ok" }, shown.Buttons);
+            await Task.WhenAny(alert, Task.Delay(300));
+            Assert.False(alert.IsCompleted, "the alert is awaited until it is closed");
             shown.Choose("Ok");
+            await alert;
         }
     }
 }

@@ -187,11 +187,13 @@ namespace Calsafen.B2B.Tests
         }
 
         [Fact]
-        public async Task ToolBarLogo_IsSvgOnlyForLowercaseSvgPaths()
+        public async Task ToolBar_StartsInTheUserLayoutAndItsLogoIsSvgOnlyForLowercaseSvgPaths()
         {
             var kinds = await FormsApp.OnMain(() =>
             {
                 var bar = new ToolBar();
+                Assert.True(bar.FindByName<Grid>("IbMenu").IsVisible);
+                Assert.False(bar.FindByName<Grid>("IbLogout").IsVisible);
                 var logo = bar.FindByName<Grid>("IbLogo");
                 var seen = new List<Type>();
                 foreach (var path in new[] { "img/cliente.svg?v=2", "img/cliente.png", "img/cliente.SVG" })

@@ -1,3 +1,4 @@
+using System;
 using System.Reactive.Disposables;
 using Calsafen.B2B.Services.CustomLog;
 using Calsafen.B2B.Services.Dependency;
@@ -13,6 +14,7 @@ namespace Calsafen.B2B.Base
     public class BaseContentView<TViewModel> : ReactiveContentView<TViewModel> where TViewModel : BaseViewModel
     {
         string typeName;
+        IDisposable activation;
 
         public BaseContentView()
         {
@@ -34,7 +36,9 @@ namespace Calsafen.B2B.Base
                 return;
             }
 
-            this.WhenActivated(d => CreateBindings(d));
+            // A new view model replaces the activation of the previous one, so bindings exist once.
+            activation?.Dispose();
+            activation = this.WhenActivated(d => CreateBindings(d));
         }
 
         protected virtual CompositeDisposable CreateBindings(CompositeDisposable disposables)

@@ -29,7 +29,7 @@ namespace Calsafen.B2B.Controls
 
         /// <summary>
         /// The default is User, and the changed callback does not fire for the default value. The
-        /// XAML therefore has to show the user layout on its own, and IbLogout starts visible there
+        /// XAML therefore has to show the user layout on its own, so IbLogout starts hidden there
         /// until a mode change runs SetAdminMode.
         /// </summary>
         public static readonly BindableProperty LoginModeProperty =

@@ -69,17 +69,17 @@ namespace Calsafen.B2B.Services.AlertDialog
         }
 
         /// <summary>
-        /// Completes with the result of action, which here is itself a Task, so awaiting it yields
-        /// the dialog task rather than waiting for it.
+        /// Completes when the task that action returns completes, with its error if it fails, so
+        /// awaiting it waits for the dialog to be closed.
         /// </summary>
-        private Task InvokeOnMainThread<T>(Func<T> action)
+        private Task InvokeOnMainThread(Func<Task> action)
         {
-            var tcs = new TaskCompletionSource<T>();
+            var tcs = new TaskCompletionSource<Task>();
             Device.BeginInvokeOnMainThread(() =>
             {
                 tcs.SetResult(action());
             });
-            return tcs.Task;
+            return tcs.Task.Unwrap();
         }
 
         #endregion
