@@ -118,7 +118,7 @@ namespace Calsafen.B2B.Tests
             await viewModel.SaveUserAsync();
             Assert.Equal(("cliente", LoginMode.Agent), (services.Saved.Username, services.Saved.Mode));
 
-            async Task Register(string id) => await await viewModel.RegisterPushNotificationsCommand.Execute(id);
+            async Task Register(string id) => await viewModel.RegisterPushNotificationsCommand.Execute(id);
             Preferences.Set(CommonKeys.USER_ID_KEY, string.Empty);
             await Register("V300");
             Assert.Empty(services.Calls);

@@ -238,11 +238,16 @@ namespace Calsafen.B2B.Controls
 
         private void FinalizePlaySound()
         {
-            // Clears the per-code sound state set up in PlaySound.
+            // Clears and releases the per-code sound state set up in PlaySound.
             soundTask = null;
-            cancellationTokenSource = null;
             if (sound != null)
+            {
                 sound.PlaybackEnded -= Sound_PlaybackEnded;
+                sound.Dispose();
+                sound = null;
+            }
+            cancellationTokenSource?.Dispose();
+            cancellationTokenSource = null;
         }
 
         private void Sound_PlaybackEnded(object sender, EventArgs e)

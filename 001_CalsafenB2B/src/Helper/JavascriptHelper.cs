@@ -113,8 +113,8 @@ namespace Calsafen.B2B.Helper
             {
                 script += "            menu = menu + '\"imgUrl\":' + style.backgroundImage.slice(4, -1);";
             }
-            // The comma test uses the raw index, so a skipped last element leaves a trailing comma
-            // before the closing bracket.
+            // The comma test uses the raw index, so a skipped last element would leave a trailing
+            // comma; it is dropped before the closing bracket.
             script +=
             "            menu = menu + '}';" +
             "            if (i < buttons.length - 1)" +
@@ -122,7 +122,7 @@ namespace Calsafen.B2B.Helper
             "                menu = menu + ',';" +
             "            }" +
             "        }" +
-            "        menu = menu + ']';" +
+            "        menu = menu.replace(/,$/, '') + ']';" +
             "        " + onMenuLoadedHandelerString +
             "    }" +
             "}, 250);";

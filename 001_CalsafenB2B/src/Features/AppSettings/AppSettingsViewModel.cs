@@ -125,8 +125,9 @@ namespace Calsafen.B2B.Features.AppSettings
             // as a file.
             if (AppConfiguration.ReaderOkSound != Strings.SettingsNotSound)
             {
-                // A new player is created for each preview; only the last one is held in the field
-                // and disposed when the page disappears.
+                // A new player is created for each preview; the previous one is released, and the
+                // last one is disposed when the page disappears.
+                sound?.Dispose();
                 sound = CrossSimpleAudioPlayer.CreateSimpleAudioPlayer();
                 sound.Load(AppConfiguration.ReaderOkSound);
                 sound.Play();
@@ -138,6 +139,7 @@ namespace Calsafen.B2B.Features.AppSettings
         {
             if (AppConfiguration.ReaderNotOkSound != Strings.SettingsNotSound)
             {
+                sound?.Dispose();
                 sound = CrossSimpleAudioPlayer.CreateSimpleAudioPlayer();
                 sound.Load(AppConfiguration.ReaderNotOkSound);
                 sound.Play();

@@ -75,11 +75,11 @@ namespace Calsafen.B2B.Features.Main
                 h => WvContent.UserIdLoaded += h,
                 h => WvContent.UserIdLoaded -= h);
 
-            // An async lambda passed to Subscribe becomes async void. A fault after the first
-            // await is not routed to LogService.LogError.
+            // An async lambda passed to Subscribe becomes async void, so the command's faults,
+            // which its ThrownExceptions log, are caught here rather than rethrown.
             disposables.Add(wvContentUserIdLoadedEventPattern
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(async x => await ViewModel.RegisterPushNotificationsCommand.Execute(x.EventArgs), LogService.LogError));
+                .Subscribe(async x => await ViewModel.RegisterPushNotificationsCommand.Execute(x.EventArgs).Catch(Observable.Return(Unit.Default)), LogService.LogError));
 
             IObservable<EventPattern<string>> wvContentColorLoginButtonLoadedEventPattern = Observable.FromEventPattern<string>(
                 h => WvContent.ColorLoginButtonLoaded += h,

@@ -79,7 +79,7 @@ namespace Calsafen.B2B.Features.Main
 
         public ReactiveCommand<Unit, Unit> NavigateToNoConnectivityViewCommand { get; private set; }
 
-        public ReactiveCommand<string, Task> RegisterPushNotificationsCommand { get; private set; }
+        public ReactiveCommand<string, Unit> RegisterPushNotificationsCommand { get; private set; }
 
         #endregion
 
@@ -147,7 +147,7 @@ namespace Calsafen.B2B.Features.Main
                 ReactiveCommand.CreateFromTask(NavigationService.NavigateToNoConnectivityView);
 
             RegisterPushNotificationsCommand =
-                ReactiveCommand.Create<string, Task>(this.RegisterPushNotifications);
+                ReactiveCommand.CreateFromTask<string>(this.RegisterPushNotifications);
 
             // Each login-mode command is disabled while IsLoading is true.
             this.GoToGeneratePasswordCommand = ReactiveCommand.CreateFromTask(this.GoToGeneratePasswordCommandExecute, this.WhenAnyValue(vm => vm.IsLoading).Select(x => !x));
