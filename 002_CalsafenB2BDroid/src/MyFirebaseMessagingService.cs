@@ -48,9 +48,9 @@ namespace Calsafen.B2B.Droid
 
         private NotificationReceived ReadNotification(RemoteMessage remoteMessage)
         {
-            // Indexing Data throws when the payload has no "message" key; only data messages
+            // A payload without the "message" key is not ours and gives null; only data messages
             // carrying it reach the stored list.
-            string msg = remoteMessage.Data["message"];
+            if (!remoteMessage.Data.TryGetValue("message", out string msg)) return null;
             return NotificationReceived.FromJson(msg);
         }
 

@@ -224,6 +224,9 @@ namespace Calsafen.B2B.Tests
             using var phone = new PhoneSession();
             phone.Until("BtnGoToAgent");
             Assert.Contains("notify Pedido enviado (1): Texto", phone.Do(Push("Pedido enviado", "/PedidosRealizados/Listar")));
+            var foreign = phone.Do("push {\"other\":\"x\"}");
+            Assert.DoesNotContain("crash", foreign);
+            Assert.DoesNotContain("notify", foreign);
             Assert.Contains("notify Oferta (2): Texto", phone.Do(Push("Oferta", "")));
             phone.LogIn("cliente", "cliente123");
             Assert.Contains("LblCount: \"Notifications: 1 / 2\"", phone.UntilScreen("LblCount"));

@@ -237,21 +237,6 @@ namespace Calsafen.B2B.Tests
         }
 
         [Fact]
-        public void FirebaseMessage_WithoutItsMessageIsNeitherStoredNorNotified()
-        {
-            var before = Android.App.NotificationManager.Instance.GetActiveNotifications().Length;
-            var stored = SecureStorage.GetAsync(CommonKeys.NotificationsSettingsKey).Result;
-            Android.OS.Looper.MainLooper.Invoke(() =>
-            {
-                Firebase.Messaging.FirebaseMessagingService.Deliver(new Dictionary<string, string> { ["title"] = "Sin mensaje" });
-                return 0;
-            });
-            Thread.Sleep(300);
-            Assert.Equal(before, Android.App.NotificationManager.Instance.GetActiveNotifications().Length);
-            Assert.Equal(stored, SecureStorage.GetAsync(CommonKeys.NotificationsSettingsKey).Result);
-        }
-
-        [Fact]
         public async Task OrdersPage_OpensAnExternalLinkOnlyRightAfterAnOrderAction()
         {
             var device = new StringWriter();
@@ -285,6 +270,16 @@ namespace Calsafen.B2B.Tests
             Assert.Contains("open https://shop.example/Archivo/Ver/P-1001.pdf", opened);
             Assert.Contains("open https://www.example.org/after", opened);
             Assert.DoesNotContain("example.org/again", opened);
+        }
+
+        [Fact]
+        public async Task EntryBorderlessRenderer_IsDisposedBeforeItsControlIsCreated()
+        {
+            await FormsApp.OnMain(() =>
+            {
+                new EntryBorderlessRenderer(Droid.ActivityProvider.CurrentActivity).Dispose();
+                return Task.FromResult(0);
+            });
         }
 
         class Services : IDependencyService, IUserService, INotificationsService

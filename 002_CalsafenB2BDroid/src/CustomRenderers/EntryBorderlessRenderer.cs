@@ -21,12 +21,13 @@ namespace Calsafen.B2B.Droid.CustomRenderers
 
         protected override void Dispose(bool disposing)
         {
-            base.Dispose(disposing);
-            if (disposing)
+            // The handlers come off before base.Dispose releases the native control.
+            if (disposing && Control != null)
             {
                 Control.KeyPress -= Control_KeyPress;
                 Control.EditorAction -= Control_EditorAction;
             }
+            base.Dispose(disposing);
         }
 
         protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)

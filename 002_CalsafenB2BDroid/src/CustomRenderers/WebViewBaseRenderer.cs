@@ -33,8 +33,8 @@ namespace Calsafen.B2B.Droid.CustomRenderers
 
         protected override void Dispose(bool disposing)
         {
-            base.Dispose(disposing);
-            if (disposing)
+            // Undone before base.Dispose, which releases the control and the element.
+            if (disposing && Control != null)
             {
                 Control.RemoveJavascriptInterface("Base");
 
@@ -43,10 +43,12 @@ namespace Calsafen.B2B.Droid.CustomRenderers
                 ((WebViewBase)(Element)).ExecuteOrderAction = null;
                 ((WebViewBase)(Element)).LoadUserId = null;
                 ((WebViewBase)(Element)).LoadColorLoginButton = null;
+                ((WebViewBase)(Element)).LoadImageLogin = null;
                 ((WebViewBase)(Element)).LoadImageClient = null;
 
                 Element.Navigated -= Element_Navigated;
             }
+            base.Dispose(disposing);
         }
 
         protected override Android.Webkit.WebView CreateNativeControl()

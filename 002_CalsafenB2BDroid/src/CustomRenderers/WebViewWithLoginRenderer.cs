@@ -25,8 +25,7 @@ namespace Calsafen.B2B.Droid.CustomRenderers
 
         protected override void Dispose(bool disposing)
         {
-            base.Dispose(disposing);
-            if (disposing)
+            if (disposing && Control != null)
             {
                 Control.RemoveJavascriptInterface("Login");
 
@@ -34,6 +33,7 @@ namespace Calsafen.B2B.Droid.CustomRenderers
 
                 Element.Navigated -= Element_Navigated;
             }
+            base.Dispose(disposing);
         }
 
         protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.WebView> e)
