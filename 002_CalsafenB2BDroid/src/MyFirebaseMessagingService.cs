@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
@@ -167,19 +168,30 @@ namespace Calsafen.B2B.Droid
             }
         }
 
+        // One message at a time reads and writes the stored list, so none is lost.
+        private static readonly SemaphoreSlim storedNotificationsLock = new SemaphoreSlim(1, 1);
+
         // Appends to the stored JSON list and returns the new length; nothing here trims the list,
         // so it grows with every message.
         private async Task<int> ManageNotificationAsync(NotificationReceived notificationReceived)
         {
-            string serializedReceivedNotifcations = await SecureStorage.GetAsync(CommonKeys.NotificationsSettingsKey);
+            await storedNotificationsLock.WaitAsync();
+            try
+            {
+                string serializedReceivedNotifcations = await SecureStorage.GetAsync(CommonKeys.NotificationsSettingsKey);
 
-            // An absent or empty stored value starts a fresh list.
-            List<NotificationReceived> notifications = string.IsNullOrEmpty(serializedReceivedNotifcations) ? new List<NotificationReceived>() :
-                JsonConvert.DeserializeObject<List<NotificationReceived>>(serializedReceivedNotifcations);
+                // An absent or empty stored value starts a fresh list.
+                List<NotificationReceived> notifications = string.IsNullOrEmpty(serializedReceivedNotifcations) ? new List<NotificationReceived>() :
+                    JsonConvert.DeserializeObject<List<NotificationReceived>>(serializedReceivedNotifcations);
 
-            notifications.Add(notificationReceived);
-            await SecureStorage.SetAsync(CommonKeys.NotificationsSettingsKey, JsonConvert.SerializeObject(notifications));
-            return notifications.Count;
+                notifications.Add(notificationReceived);
+                await SecureStorage.SetAsync(CommonKeys.NotificationsSettingsKey, JsonConvert.SerializeObject(notifications));
+                return notifications.Count;
+            }
+            finally
+            {
+                storedNotificationsLock.Release();
+            }
         }
 
     }

@@ -237,7 +237,7 @@ namespace Calsafen.B2B.Tests
         }
 
         [Fact]
-        public async Task OrdersPage_OpensAnExternalLinkOnlyRightAfterAnOrderAction()
+        public async Task OrdersPage_OpensAnExternalLinkOnlyRightAfterAnOrderActionsPageScript()
         {
             var device = new StringWriter();
             var console = Console.Out;
@@ -254,6 +254,8 @@ namespace Calsafen.B2B.Tests
                     answers.Add(renderer.ManageUrl("https://www.example.org/before"));
                     element.ExecuteOrderAction(OrderActions.Pdf, "https://shop.example/Archivo/Ver/P-1001.pdf");
                     answers.Add(renderer.ManageUrl("https://www.example.org/after"));
+                    element.ExecuteOrderAction(OrderActions.Csv, null);
+                    answers.Add(renderer.ManageUrl("https://www.example.org/csv"));
                     answers.Add(renderer.ManageUrl("https://www.example.org/again"));
                     answers.Add(renderer.ManageUrl("https://shop.example/PedidosRealizados/Csv?pedido=P-1001"));
                     return Task.FromResult(0);
@@ -265,10 +267,11 @@ namespace Calsafen.B2B.Tests
                 await Android.Webkit.WebView.CloseAllAsync();
             }
             var opened = device.ToString();
-            Assert.Equal(new[] { false, false, false, true }, answers);
+            Assert.Equal(new[] { false, false, false, false, true }, answers);
             Assert.DoesNotContain("example.org/before", opened);
             Assert.Contains("open https://shop.example/Archivo/Ver/P-1001.pdf", opened);
-            Assert.Contains("open https://www.example.org/after", opened);
+            Assert.DoesNotContain("example.org/after", opened);
+            Assert.Contains("open https://www.example.org/csv", opened);
             Assert.DoesNotContain("example.org/again", opened);
         }
 

@@ -43,6 +43,9 @@ namespace Calsafen.B2B.Droid.CustomRenderers
                     Control.SetBackgroundResource(Android.Resource.Color.Transparent);
                     Control.SetPadding(0, 0, 0, 0);
                     Control.ImeOptions = GetKeyboardButtonType(((Entry)entryBorderless).ReturnType);
+                    // A reused renderer keeps its control, so the handlers are not added twice.
+                    Control.KeyPress -= Control_KeyPress;
+                    Control.EditorAction -= Control_EditorAction;
                     Control.KeyPress += Control_KeyPress;
                     Control.EditorAction += Control_EditorAction;
                 }

@@ -185,8 +185,9 @@ namespace Calsafen.B2B.Droid.CustomRenderers
             switch (action)
             {
                 case OrderActions.Pdf:
+                    // Opened here, so no page script runs and no external link is let through.
                     Device.OpenUri(new System.Uri(pdfUrl));
-                    break;
+                    return;
                 case OrderActions.Images:
                     script = "javascript: document.getElementById('ImagesPDF').click();";
                     break;
