@@ -148,17 +148,17 @@ namespace Calsafen.B2B.Controls
         /// <summary>
         /// Establece que el ToolBar se muestre para el admin
         /// </summary>
-        /// <param name="adminOrUserModel">Modo Administrador o Usuario</param>
-        public void SetAdminMode(bool adminOrUserModel)
+        /// <param name="isAdminMode">Modo Administrador o Usuario</param>
+        public void SetAdminMode(bool isAdminMode)
         {
             // Logout shares column 1 with the menu, so the two must never be visible together.
             // This method shows exactly one of them.
-            this.IbMenu.IsVisible = !adminOrUserModel;
-            this.IbLogo.IsVisible = !adminOrUserModel;
-            this.IbScanner.IsVisible = !adminOrUserModel;
-            this.IbShoppingCart.IsVisible = !adminOrUserModel;
-            this.IbSearch.IsVisible = !adminOrUserModel;
-            this.IbLogout.IsVisible = adminOrUserModel;
+            this.IbMenu.IsVisible = !isAdminMode;
+            this.IbLogo.IsVisible = !isAdminMode;
+            this.IbScanner.IsVisible = !isAdminMode;
+            this.IbShoppingCart.IsVisible = !isAdminMode;
+            this.IbSearch.IsVisible = !isAdminMode;
+            this.IbLogout.IsVisible = isAdminMode;
         }
 
         /// <summary>

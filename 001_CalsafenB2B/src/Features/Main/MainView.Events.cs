@@ -143,7 +143,7 @@ namespace Calsafen.B2B.Features.Main
         /// restyles the native login controls. It does nothing until the base URL has loaded,
         /// because the script needs a loaded page.
         /// </summary>
-        private async Task IsInAdminModeSubscription(LoginMode mode)
+        private async Task LoginModeSubscription(LoginMode mode)
         {
             if (!baseUrlLoaded)
             {
@@ -417,14 +417,14 @@ namespace Calsafen.B2B.Features.Main
                 GridLogin.FadeTo(1, 250),
                 GridLogin.ScaleTo(1));
 
-            // The flag must be set before IsInAdminModeSubscription, which returns early while it
+            // The flag must be set before LoginModeSubscription, which returns early while it
             // is false.
             if (!baseUrlLoaded)
             {
                 baseUrlLoaded = true;
             }
 
-            await IsInAdminModeSubscription(ViewModel.LoginMode);
+            await LoginModeSubscription(ViewModel.LoginMode);
 
             if (ViewModel.CanAutoLogin())
             {

@@ -76,7 +76,7 @@ namespace Calsafen.B2B.Features.Main
                 this.MenuView.TranslationX = -this.menuWidth;
                 // The current mode is applied here because the LoginMode subscription skips its
                 // initial value.
-                this.IsInAdminModeSubscription(this.ViewModel.LoginMode).ConfigureAwait(false);
+                this.LoginModeSubscription(this.ViewModel.LoginMode).ConfigureAwait(false);
             }
         }
 
@@ -151,9 +151,9 @@ namespace Calsafen.B2B.Features.Main
                 .WhenAnyValue(vm => vm.LoginMode)
                     .Skip(1)
                     .ObserveOn(RxApp.MainThreadScheduler)
-                    .Subscribe(async (LoginMode isInAdminMode) =>
+                    .Subscribe(async (LoginMode mode) =>
                     {
-                        await this.IsInAdminModeSubscription(isInAdminMode);
+                        await this.LoginModeSubscription(mode);
                     }));
 
             this.SubscribeToLoginChanges(disposables);
