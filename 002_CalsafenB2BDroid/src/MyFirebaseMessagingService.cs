@@ -78,9 +78,7 @@ namespace Calsafen.B2B.Droid
 
             if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
-                string name = channelId;
-                string description = channelId;
-                var channel = new NotificationChannel(description, name, NotificationImportance.High)
+                var channel = new NotificationChannel(channelId, channelId, NotificationImportance.High)
                 {
                     LockscreenVisibility = NotificationVisibility.Public
                 };
@@ -101,9 +99,6 @@ namespace Calsafen.B2B.Droid
 
             if (builder != null)
             {
-                // Computed but unused; the notification is always posted with id 0.
-                int newTag = (int)(Java.Lang.JavaSystem.CurrentTimeMillis() & 0xfffffff);
-
                 var bigtext = new NotificationCompat.BigTextStyle();
                 bigtext.BigText(notificationMessage.Text);
                 builder.SetSmallIcon(Resource.Drawable.FastDrip)
@@ -145,7 +140,7 @@ namespace Calsafen.B2B.Droid
             }
 
             // GetActiveNotifications needs API 23, so older devices skip the cleanup.
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 return;
             }

@@ -22,11 +22,6 @@ namespace Java.Lang
         public String(string value) => this.value = value;
         public override string ToString() => value;
     }
-
-    public static class JavaSystem
-    {
-        public static long CurrentTimeMillis() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-    }
 }
 
 namespace Java.Interop

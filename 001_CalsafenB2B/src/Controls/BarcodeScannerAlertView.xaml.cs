@@ -59,7 +59,7 @@ namespace Calsafen.B2B.Controls
             // Only phones keep the margin set in XAML; other devices show the panel with no
             // margin.
             if (Device.Idiom != TargetIdiom.Phone)
-                Margin = (Xamarin.Forms.Thickness)0;
+                Margin = 0;
         }        
 
         public async Task Show(WebViewBase webView)

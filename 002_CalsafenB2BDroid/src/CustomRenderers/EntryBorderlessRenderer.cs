@@ -42,7 +42,7 @@ namespace Calsafen.B2B.Droid.CustomRenderers
                 {
                     Control.SetBackgroundResource(Android.Resource.Color.Transparent);
                     Control.SetPadding(0, 0, 0, 0);
-                    Control.ImeOptions = GetKeyboardButtonType(((Entry)entryBorderless).ReturnType);
+                    Control.ImeOptions = GetKeyboardButtonType(entryBorderless.ReturnType);
                     // A reused renderer keeps its control, so the handlers are not added twice.
                     Control.KeyPress -= Control_KeyPress;
                     Control.EditorAction -= Control_EditorAction;

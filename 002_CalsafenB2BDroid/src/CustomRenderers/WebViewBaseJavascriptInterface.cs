@@ -46,7 +46,7 @@ namespace Calsafen.B2B.Droid.CustomRenderers
                 PrintManager printManager = (PrintManager)ActivityProvider.CurrentActivity.GetSystemService(Android.Content.Context.PrintService);
                 string jobName = $"{AppInfo.PackageName} Document";
                 PrintDocumentAdapter printAdapter = androidWebView.CreatePrintDocumentAdapter(jobName);
-                PrintJob printJob = printManager.Print(jobName, printAdapter, new PrintAttributes.Builder().Build());
+                printManager.Print(jobName, printAdapter, new PrintAttributes.Builder().Build());
             });
         }
 
